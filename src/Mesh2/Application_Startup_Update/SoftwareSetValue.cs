@@ -1,0 +1,21 @@
+using System.Runtime.Serialization;
+using Registration;
+
+namespace Registration
+{
+    [DataContract]
+    public class SoftwareSetValue
+    {
+        [DataMember]
+        public string PackageName;
+
+        [DataMember]
+        public string Path;
+
+        [DataMember]
+        public string UpdatePath;
+
+        [DataMember]
+        public appSetting appSetting;
+    }
+}
