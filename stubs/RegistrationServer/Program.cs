@@ -105,7 +105,6 @@ namespace RegistrationServer
                 catch (SerializationException ex)
                 {
                     context.Response.StatusCode = 400;
-                    answer = null;
                     Console.WriteLine(ex.Message);
                 }
                 Console.WriteLine(request.HttpMethod + " " + path + " -> " + context.Response.StatusCode);
