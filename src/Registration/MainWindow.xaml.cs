@@ -639,7 +639,8 @@ namespace Registration
 
                 //Rename the machine
                 uimsgs.Append("Renaming machine...");
-                this.RenameMachine(initData.RegisteredName);
+                if (!this.RenameMachine(initData.RegisteredName))
+                    throw new Exception("Could not rename machine to " + initData.RegisteredName);
                 Output(true, "Done!");
 
                 Process tz = new Process();
@@ -975,7 +976,7 @@ namespace Registration
                 if (matches.Count > 0)
                 {
                     rval = NativeMethods.SetCompName(newMachineName);
-                    Output(true, "successfully renamed machine.");
+                    Output(true, rval ? "successfully renamed machine." : "Failure");
                 }
                 else
                 {

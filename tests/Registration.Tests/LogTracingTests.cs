@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -29,6 +30,11 @@ namespace Registration.Tests
             Assert.Equal("**** LOGGING BEGINS ****", lines[0]);
             Assert.EndsWith(" - first", lines[1]);
             Assert.EndsWith(" - second", lines[2]);
+
+            // As the program's Exit handler does: the idle worker must end, or the process never exits.
+            LogTracing.SetIsLogging(false);
+            var worker = (Thread)typeof(LogTracing).GetField("workerThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.True(worker.Join(5000));
         }
     }
 }

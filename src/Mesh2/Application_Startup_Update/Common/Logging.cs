@@ -28,6 +28,7 @@ namespace Registration
         public static void SetIsLogging(bool inIsLogging)
         {
             IsLogging = inIsLogging;
+            waitHandle.Set();
         }
 
         private static void Work()
