@@ -1,5 +1,4 @@
 using System.Windows;
-using System.CodeDom.Compiler;
 
 namespace Registration
 {
