@@ -616,7 +616,7 @@ namespace Registration
 
         private appSetting getAppSettingFromSoftwareSetValue(SoftwareSetValue inSSV)
         {
-            appSetting retval = (inSSV.appSetting != null) ? inSSV.appSetting : null;
+            appSetting retval = inSSV.appSetting;
             if (retval != null)
             {
                 int slashpos = inSSV.Path.LastIndexOf("\\");
@@ -793,7 +793,7 @@ namespace Registration
 
         public void WriteRegistrationDatatoLog(InitializationData initData)
         {
-            StringBuilder chat = new StringBuilder();
+            StringBuilder initDataXml = new StringBuilder();
             string registrationDataPath = System.IO.Path.Combine(StartupPath, "registration.xml");
 
             Output(true, "Writing out init data to: " + registrationDataPath);
@@ -802,10 +802,10 @@ namespace Registration
             XmlSerializer xmlSer = new XmlSerializer(typeof(InitializationData));
 
             StringWriter writer =
-                new StringWriter(chat);
+                new StringWriter(initDataXml);
             xmlSer.Serialize(writer, initData);
             writer.Close();
-            Output(true, chat.ToString());
+            Output(true, initDataXml.ToString());
         }
 
         public bool WriteMACAddress(string inMAC)
